@@ -12,5 +12,29 @@ namespace gwServer.Properties
                 return defaultInstance;
             }
         }
+
+        //网关连接的TCP端口
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("8001")]
+        public int ServerPort
+        {
+            get
+            {
+                return ((int)(this["ServerPort"]));
+            }
+        }
+
+        //升级文件所在的URL
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://localhost:8080/gwServer/")]
+        public string UpgradeUrl
+        {
+            get
+            {
+                return ((string)(this["UpgradeUrl"]));
+            }
+        }
     }
 }
