@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using System.Net.Sockets;
 using System.IO.Ports;
@@ -13,6 +16,7 @@ using Microsoft.Win32;
 using FabulaTech.VSPC;
 using wyUpgrade;
 using System.Net.NetworkInformation;
+using gwServer.Properties;
 
 namespace gwServer
 {
@@ -142,6 +146,15 @@ namespace gwServer
         private vspcCtrl mVspcCtrl;
         //日志文件
         private Log mLog;
+        //协议版本
+        private const byte VER_CODE = 1;
+        //数据帧中数据的最大长度和数据之前的长度（消息头和dataLen）
+        private const Int32 MAX_DATA_LEN = 2000;
+        private static readonly Int32 DATA_HEAD_LEN = Marshal.OffsetOf(typeof(MSG_DATA_ST), "data").ToInt32();
+        //网关连接的监听对象
+        private TcpListener mListener;
+        //在线网关的序列号与其连接的对应表，和mGatewayList一起由lock (mGatewayList)保护
+        private Dictionary<String, TcpClient> mClients = new Dictionary<String, TcpClient>();
 
         public Main(String[] args)
         {
@@ -173,7 +186,7 @@ namespace gwServer
                 row["Tx"] = "0";
                 row["Rx"] = "0";
                 String sn = row["SN"].ToString();
-                mGatewayList[sn] = new GatewayInfo(sn, this, null);
+                mGatewayList[sn] = new GatewayInfo(sn, this, VspcRecvCallBack);
             }
             dgvGateway.DataSource = mGatewayDT;
             dgvInterface.DataSource = mInterfaceDT;
@@ -195,6 +208,7 @@ namespace gwServer
                     }
                 }
             }
+            StartServer();
             Application.AddMessageFilter(this);
             AppendLog("网关服务启动，共" + mGatewayList.Count + "个网关");
         }
@@ -234,6 +248,319 @@ namespace gwServer
             }
         }
 
+        /*************************网关服务*******************************/
+        //在ServerPort上监听网关的连接，每个连接由自己的线程读取
+        private void StartServer()
+        {
+            try
+            {
+                mListener = new TcpListener(IPAddress.Any, Settings.Default.ServerPort);
+                mListener.Start();
+            }
+            catch (SocketException e)
+            {
+                mListener = null;
+                AppendLog("网关服务监听端口" + Settings.Default.ServerPort + "失败：" + e.Message, MsgType.Error);
+                return;
+            }
+            Thread acceptThread = new Thread(delegate ()
+            {
+                try
+                {
+                    while (true)
+                    {
+                        TcpClient client = mListener.AcceptTcpClient();
+                        Thread readThread = new Thread(delegate () { GatewayThread(client); });
+                        readThread.IsBackground = true;
+                        readThread.Start();
+                    }
+                }
+                catch (SocketException)
+                {
+                }
+                catch (ObjectDisposedException)
+                {
+                }
+            });
+            acceptThread.IsBackground = true;
+            acceptThread.Start();
+            AppendLog("网关服务监听端口" + Settings.Default.ServerPort);
+        }
+
+        //读取一个网关连接的消息，直到连接关闭、出错、60秒没有消息或协议错误
+        private void GatewayThread(TcpClient client)
+        {
+            GatewayInfo gw = null;
+            String reason = "连接关闭";
+            try
+            {
+                client.ReceiveTimeout = 60000;
+                NetworkStream stream = client.GetStream();
+                byte[] head = new byte[Marshal.SizeOf(typeof(MSG_HEAD_ST))];
+                while (ReadFull(stream, head, 0, head.Length))
+                {
+                    MSG_TYPE_EN msgType = (MSG_TYPE_EN)BytesToStruct<MSG_HEAD_ST>(head).msgType;
+                    if (msgType == MSG_TYPE_EN.MSG_ONLINE)
+                    {
+                        byte[] frame = new byte[Marshal.SizeOf(typeof(MSG_ONLINE_ST))];
+                        head.CopyTo(frame, 0);
+                        if (!ReadFull(stream, frame, head.Length, frame.Length - head.Length))
+                        {
+                            break;
+                        }
+                        GatewayInfo onlineGw = GatewayOnline(client, BytesToStruct<MSG_ONLINE_ST>(frame));
+                        if (onlineGw == null)
+                        {
+                            break;
+                        }
+                        gw = onlineGw;
+                    }
+                    else if (msgType == MSG_TYPE_EN.MSG_KEEP_ALIVE)
+                    {
+                        MSG_KEEP_ALIVE_ST alive = new MSG_KEEP_ALIVE_ST();
+                        alive.head.verCode = VER_CODE;
+                        alive.head.msgType = (byte)MSG_TYPE_EN.MSG_KEEP_ALIVE;
+                        SendFrame(client, StructToBytes(alive), Marshal.SizeOf(alive));
+                    }
+                    else if ((msgType > MSG_TYPE_EN.MSG_KEEP_ALIVE) && (msgType < MSG_TYPE_EN.MSG_TOTAL))
+                    {
+                        byte[] frame = new byte[Marshal.SizeOf(typeof(MSG_DATA_ST))];
+                        head.CopyTo(frame, 0);
+                        if (!ReadFull(stream, frame, head.Length, DATA_HEAD_LEN - head.Length))
+                        {
+                            break;
+                        }
+                        MSG_DATA_ST data = BytesToStruct<MSG_DATA_ST>(frame);
+                        if (data.dataLen > MAX_DATA_LEN)
+                        {
+                            AppendLog("协议错误：" + client.Client.RemoteEndPoint + "的数据长度" + data.dataLen + "超过" + MAX_DATA_LEN, MsgType.Error);
+                            break;
+                        }
+                        if (!ReadFull(stream, data.data, 0, data.dataLen))
+                        {
+                            break;
+                        }
+                        GatewayData(gw, msgType, data);
+                    }
+                    else
+                    {
+                        AppendLog("协议错误：" + client.Client.RemoteEndPoint + "的消息类型" + (Int32)msgType + "未知", MsgType.Error);
+                        break;
+                    }
+                }
+            }
+            catch (IOException e)
+            {
+                reason = e.Message;
+            }
+            catch (ObjectDisposedException e)
+            {
+                reason = e.Message;
+            }
+            client.Close();
+            if (gw != null)
+            {
+                GatewayOffline(gw, client, reason);
+            }
+        }
+
+        //处理上线消息：回复版本错误、未登记或成功，成功时返回该网关
+        private GatewayInfo GatewayOnline(TcpClient client, MSG_ONLINE_ST online)
+        {
+            String sn = Encoding.ASCII.GetString(online.devSN).TrimEnd('\0');
+            String ip = Encoding.ASCII.GetString(online.devIp, 1, online.devIp.Length - 1).TrimEnd('\0');
+            Int32 port = ((IPEndPoint)client.Client.RemoteEndPoint).Port;
+            GatewayInfo gw = null;
+            TcpClient oldClient = null;
+            MSG_RESP_ST resp = new MSG_RESP_ST();
+            resp.head.verCode = VER_CODE;
+            resp.head.msgType = (byte)MSG_TYPE_EN.MSG_ONLINE;
+            resp.errorCode = (byte)MSG_ERROR_CODE_EN.MSG_OK;
+            lock (mGatewayList)
+            {
+                if (online.head.verCode != VER_CODE)
+                {
+                    resp.errorCode = (byte)MSG_ERROR_CODE_EN.MSG_ERROR_VERSION;
+                }
+                else if (!mGatewayList.TryGetValue(sn, out gw))
+                {
+                    resp.errorCode = (byte)MSG_ERROR_CODE_EN.MSG_ERROR;
+                }
+                else
+                {
+                    //同一网关的新连接代替旧连接
+                    mClients.TryGetValue(sn, out oldClient);
+                    mClients[sn] = client;
+                    gw.isOnline = true;
+                    gw.ip = ip;
+                    gw.port = port;
+                    InterfaceInfo eth = gw.ifList[(Int32)InterfaceType.IF_ETH];
+                    eth.isReady = true;
+                    eth.ip = ip;
+                    eth.port = port;
+                }
+            }
+            SendFrame(client, StructToBytes(resp), Marshal.SizeOf(resp));
+            if (gw == null)
+            {
+                AppendLog("拒绝网关【" + sn + "】上线：" + ((resp.errorCode == (byte)MSG_ERROR_CODE_EN.MSG_ERROR) ? "序列号未登记" : "协议版本" + online.head.verCode + "错误"), MsgType.Warning);
+                return null;
+            }
+            if (oldClient != null)
+            {
+                oldClient.Close();
+            }
+            RunOnUi(delegate
+            {
+                mXml.UpdateNodeFromDataTable(ref mGatewayDT, new String[] { "SN" }, new String[] { sn }, new String[] { "state" }, new String[] { ((Int32)gatewayState.STATE_ONLINE).ToString() });
+                mXml.UpdateNodeFromDataTable(ref mInterfaceDT, new String[] { "gwSN", "type" }, new String[] { sn, ((Int32)InterfaceType.IF_ETH).ToString() }, new String[] { "ip", "port" }, new String[] { ip, port.ToString() });
+            });
+            AppendLog("网关【" + sn + "】上线，IP：" + ip + ((online.devIp[0] == 1) ? "（DHCP）" : "（静态）") + "，端口：" + port, MsgType.Success);
+            return gw;
+        }
+
+        //网关的连接断开：仍是它的当前连接时，置为离线
+        private void GatewayOffline(GatewayInfo gw, TcpClient client, String reason)
+        {
+            lock (mGatewayList)
+            {
+                TcpClient current;
+                if (!mClients.TryGetValue(gw.sn, out current) || (current != client))
+                {
+                    return;
+                }
+                mClients.Remove(gw.sn);
+                gw.isOnline = false;
+                gw.ifList[(Int32)InterfaceType.IF_ETH].isReady = false;
+            }
+            RunOnUi(delegate
+            {
+                mXml.UpdateNodeFromDataTable(ref mGatewayDT, new String[] { "SN" }, new String[] { gw.sn }, new String[] { "state" }, new String[] { ((Int32)gatewayState.STATE_OFFLINE).ToString() });
+            });
+            AppendLog("网关【" + gw.sn + "】离线：" + reason, MsgType.Warning);
+        }
+
+        //网关发来的数据写到对应接口的虚拟串口
+        private void GatewayData(GatewayInfo gw, MSG_TYPE_EN msgType, MSG_DATA_ST data)
+        {
+            InterfaceType ifType = InterfaceType.IF_ETH;
+            if (msgType == MSG_TYPE_EN.MSG_DATA_UART_485)
+            {
+                ifType = InterfaceType.IF_RS485;
+            }
+            else if (msgType == MSG_TYPE_EN.MSG_DATA_UART_232)
+            {
+                ifType = InterfaceType.IF_RS232;
+            }
+            InterfaceInfo info = (gw == null) ? null : gw.ifList[(Int32)ifType];
+            if ((info == null) || !info.isReady || (info.vCom == null))
+            {
+                AppendLog("丢弃" + ((gw == null) ? "未上线网关" : "网关【" + gw.sn + "】") + "发给" + ifType + "的" + data.dataLen + "字节：接口没有可用的虚拟串口", MsgType.Warning);
+                return;
+            }
+            info.vCom.vspc_OnSend(data.data, data.dataLen);
+            AddCount(gw.sn, "Rx", data.dataLen);
+        }
+
+        //虚拟串口收到串口程序写的数据：网关在线时发给网关
+        private bool VspcRecvCallBack(String gwSn, Int32 ifType, byte[] recvData, Int32 dataLen)
+        {
+            TcpClient client;
+            lock (mGatewayList)
+            {
+                if (!mClients.TryGetValue(gwSn, out client))
+                {
+                    return false;
+                }
+            }
+            MSG_DATA_ST data = new MSG_DATA_ST();
+            data.head.verCode = VER_CODE;
+            data.head.msgType = (byte)((ifType == (Int32)InterfaceType.IF_RS485) ? MSG_TYPE_EN.MSG_DATA_UART_485 : MSG_TYPE_EN.MSG_DATA_UART_232);
+            data.data = new byte[MAX_DATA_LEN];
+            for (Int32 done = 0; done < dataLen; done += data.dataLen)
+            {
+                data.dataLen = (ushort)Math.Min(dataLen - done, MAX_DATA_LEN);
+                Array.Copy(recvData, done, data.data, 0, data.dataLen);
+                if (!SendFrame(client, StructToBytes(data), DATA_HEAD_LEN + data.dataLen))
+                {
+                    return false;
+                }
+            }
+            AddCount(gwSn, "Tx", dataLen);
+            return true;
+        }
+
+        //在网关表中累加收发字节数
+        private void AddCount(String sn, String field, Int32 len)
+        {
+            RunOnUi(delegate
+            {
+                foreach (DataRow row in mGatewayDT.Rows)
+                {
+                    if (row["SN"].ToString() == sn)
+                    {
+                        row[field] = (Int64.Parse(row[field].ToString()) + len).ToString();
+                    }
+                }
+            });
+        }
+
+        //向网关发送一帧的前len个字节
+        private bool SendFrame(TcpClient client, byte[] frame, Int32 len)
+        {
+            try
+            {
+                lock (client)
+                {
+                    client.GetStream().Write(frame, 0, len);
+                }
+                return true;
+            }
+            catch (IOException)
+            {
+                return false;
+            }
+            catch (InvalidOperationException)
+            {
+                return false;
+            }
+        }
+
+        //读满count个字节，连接关闭时返回false
+        private static bool ReadFull(NetworkStream stream, byte[] buf, Int32 offset, Int32 count)
+        {
+            while (count > 0)
+            {
+                Int32 len = stream.Read(buf, offset, count);
+                if (len <= 0)
+                {
+                    return false;
+                }
+                offset += len;
+                count -= len;
+            }
+            return true;
+        }
+
+        private static byte[] StructToBytes<T>(T obj)
+        {
+            Int32 size = Marshal.SizeOf(typeof(T));
+            byte[] bytes = new byte[size];
+            IntPtr ptr = Marshal.AllocHGlobal(size);
+            Marshal.StructureToPtr(obj, ptr, false);
+            Marshal.Copy(ptr, bytes, 0, size);
+            Marshal.FreeHGlobal(ptr);
+            return bytes;
+        }
+
+        private static T BytesToStruct<T>(byte[] bytes)
+        {
+            GCHandle handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
+            T obj = (T)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(T));
+            handle.Free();
+            return obj;
+        }
+
         //另一个实例启动时发来的消息：显示并激活窗口
         public bool PreFilterMessage(ref Message m)
         {
@@ -255,6 +582,21 @@ namespace gwServer
         //关闭窗口：删除所有虚拟串口，保存网关列表
         private void Main_FormClosing(object sender, FormClosingEventArgs e)
         {
+            //停止网关服务，关闭所有连接
+            if (mListener != null)
+            {
+                mListener.Stop();
+            }
+            List<TcpClient> clients;
+            lock (mGatewayList)
+            {
+                clients = new List<TcpClient>(mClients.Values);
+                mClients.Clear();
+            }
+            foreach (TcpClient client in clients)
+            {
+                client.Close();
+            }
             foreach (GatewayInfo gw in mGatewayList.Values)
             {
                 foreach (InterfaceInfo info in gw.ifList)

@@ -122,6 +122,7 @@ namespace FabulaTech.VSPC
         /* =============libc中的伪终端和termios函数============= */
         private const Int32 O_RDWR = 2;
         private const Int32 O_NOCTTY = 0x100;
+        private const Int32 O_NONBLOCK = 0x800;
         private const Int16 POLLIN = 1;
         private const Int32 TCSANOW = 0;
         //termios中c_cflag的偏移和各标志位
@@ -199,7 +200,7 @@ namespace FabulaTech.VSPC
                 {
                     throw new InvalidOperationException("端口【" + PortName + "】已被附着");
                 }
-                mMaster = posix_openpt(O_RDWR | O_NOCTTY);
+                mMaster = posix_openpt(O_RDWR | O_NOCTTY | O_NONBLOCK);
                 if (mMaster < 0 || grantpt(mMaster) != 0 || unlockpt(mMaster) != 0)
                 {
                     Int32 errno = Marshal.GetLastWin32Error();
@@ -284,7 +285,7 @@ namespace FabulaTech.VSPC
             }
         }
 
-        //把数据写给打开该端口的串口程序
+        //把数据写给打开该端口的串口程序；伪终端的缓冲区满时（没有程序读取）余下的数据丢弃，如同串口线上无人接收
         public void WriteArray(byte[] data, UInt32 count)
         {
             Int32 done = 0;
@@ -295,7 +296,7 @@ namespace FabulaTech.VSPC
                 Int32 n = (Int32)write(mMaster, rest, (IntPtr)rest.Length);
                 if (n <= 0)
                 {
-                    throw new IOException("写【" + PortName + "】失败，errno=" + Marshal.GetLastWin32Error());
+                    return;
                 }
                 done += n;
             }
