@@ -54,6 +54,7 @@ namespace gwServer
             this.tsbAdd.Image = global::gwServer.Properties.Resources.add;
             this.tsbAdd.Name = "tsbAdd";
             this.tsbAdd.Text = "添加网关";
+            this.tsbAdd.Click += new System.EventHandler(this.tsbAdd_Click);
             //
             // tsbUpgrade
             //
@@ -90,11 +91,13 @@ namespace gwServer
             //
             this.tsmiEdit.Name = "tsmiEdit";
             this.tsmiEdit.Text = "编辑网关";
+            this.tsmiEdit.Click += new System.EventHandler(this.tsmiEdit_Click);
             //
             // tsmiDelete
             //
             this.tsmiDelete.Name = "tsmiDelete";
             this.tsmiDelete.Text = "删除网关";
+            this.tsmiDelete.Click += new System.EventHandler(this.tsmiDelete_Click);
             //
             // dgvInterface
             //
@@ -105,6 +108,7 @@ namespace gwServer
             this.dgvInterface.Name = "dgvInterface";
             this.dgvInterface.ReadOnly = true;
             this.dgvInterface.SelectionMode = System.Windows.Forms.DataGridViewSelectionMode.FullRowSelect;
+            this.dgvInterface.CellDoubleClick += new System.Windows.Forms.DataGridViewCellEventHandler(this.dgvInterface_CellDoubleClick);
             //
             // txtLog
             //

@@ -216,7 +216,7 @@ namespace gwServer
         //为RS485/RS232接口创建名为com的虚拟串口
         private void CreatePort(InterfaceInfo info, String com)
         {
-            if ((info.vCom != null) && (com != ""))
+            if ((info.vCom != null) && (com != "") && !mVspcCtrl.mNoDriver)
             {
                 info.isReady = info.vCom.vspc_create(mVspcCtrl.mCtrl, com);
                 info.comName = com;
@@ -559,6 +559,116 @@ namespace gwServer
             T obj = (T)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(T));
             handle.Free();
             return obj;
+        }
+
+        /*************************网关列表的编辑*******************************/
+        //EditForm确定后转来的数据：添加网关、修改网关名称、修改接口名称和COM口
+        public void TransfData(transfType type, String[] values)
+        {
+            if (type == transfType.ADD_GATEWAY)
+            {
+                Boolean listed;
+                lock (mGatewayList)
+                {
+                    listed = mGatewayList.ContainsKey(values[1]);
+                    if (!listed)
+                    {
+                        mGatewayList.Add(values[1], new GatewayInfo(values[1], this, VspcRecvCallBack));
+                    }
+                }
+                if (listed)
+                {
+                    AppendLog("网关【" + values[1] + "】已存在，不能重复添加", MsgType.Warning);
+                    return;
+                }
+                mXml.AddGatewayToDataTable(ref mGatewayDT, new String[] { values[0], values[1], ((Int32)gatewayState.STATE_OFFLINE).ToString(), "0", "0" });
+                //接口名称初始为类型名去掉"IF_"：ETH、RS485、RS232
+                for (Int32 i = 0; i < (Int32)InterfaceType.IF_UNKNOWN; i++)
+                {
+                    mXml.AddInterfaceToDataTable(ref mInterfaceDT, new String[] { values[1], i.ToString(), ((InterfaceType)i).ToString().Substring(3), "", "", "" });
+                }
+                AppendLog("添加网关【" + values[1] + "】");
+            }
+            else if (type == transfType.EDIT_GATEWAY)
+            {
+                mXml.UpdateNodeFromDataTable(ref mGatewayDT, new String[] { "SN" }, new String[] { values[1] }, new String[] { "name" }, new String[] { values[0] });
+            }
+            else
+            {
+                //RS485/RS232接口的COM口名称改变时删除旧的虚拟串口、创建新的；以太网接口没有COM口
+                InterfaceInfo info = mGatewayList[values[0]].ifList[Int32.Parse(values[1])];
+                String com = (info.vCom == null) ? "" : values[3];
+                if ((info.vCom != null) && (com != info.comName))
+                {
+                    info.vCom.vspc_delete(mVspcCtrl.mCtrl);
+                    info.isReady = false;
+                    info.comName = "";
+                    CreatePort(info, com);
+                }
+                mXml.UpdateNodeFromDataTable(ref mInterfaceDT, new String[] { "gwSN", "type" }, new String[] { values[0], values[1] }, new String[] { "name", "com" }, new String[] { values[2], com });
+            }
+            mXml.ConverDataSetToXMLFile(mDataSet, mXmlFile);
+        }
+
+        private void tsbAdd_Click(object sender, EventArgs e)
+        {
+            new EditForm(transfType.ADD_GATEWAY, new String[] { "", "" }, TransfData).ShowDialog(this);
+        }
+
+        private void tsmiEdit_Click(object sender, EventArgs e)
+        {
+            DataGridViewRow row = dgvGateway.CurrentRow;
+            if (row != null)
+            {
+                new EditForm(transfType.EDIT_GATEWAY, new String[] { row.Cells["name"].Value.ToString(), row.Cells["SN"].Value.ToString() }, TransfData).ShowDialog(this);
+            }
+        }
+
+        private void dgvInterface_CellDoubleClick(object sender, DataGridViewCellEventArgs e)
+        {
+            if (e.RowIndex >= 0)
+            {
+                DataGridViewCellCollection cells = dgvInterface.Rows[e.RowIndex].Cells;
+                new EditForm(transfType.EDIT_INTERFACE, new String[] { cells["gwSN"].Value.ToString(), cells["type"].Value.ToString(), cells["name"].Value.ToString(), cells["com"].Value.ToString() }, TransfData).ShowDialog(this);
+            }
+        }
+
+        //删除网关：关闭它的连接，删除它的虚拟串口、列表中的行和GatewayInfo
+        private void tsmiDelete_Click(object sender, EventArgs e)
+        {
+            if (dgvGateway.CurrentRow == null)
+            {
+                return;
+            }
+            String sn = dgvGateway.CurrentRow.Cells["SN"].Value.ToString();
+            GatewayInfo gw;
+            TcpClient client;
+            lock (mGatewayList)
+            {
+                if (mClients.TryGetValue(sn, out client))
+                {
+                    mClients.Remove(sn);
+                    client.Close();
+                }
+                if (mGatewayList.TryGetValue(sn, out gw))
+                {
+                    mGatewayList.Remove(sn);
+                }
+            }
+            if (gw != null)
+            {
+                foreach (InterfaceInfo info in gw.ifList)
+                {
+                    if (info.vCom != null)
+                    {
+                        info.vCom.vspc_delete(mVspcCtrl.mCtrl);
+                    }
+                }
+            }
+            mXml.DeleteGatewayFromDataTable(ref mGatewayDT, sn);
+            mXml.DeleteNodeFromDataTable(ref mInterfaceDT, new String[] { "gwSN" }, new String[] { sn });
+            mXml.ConverDataSetToXMLFile(mDataSet, mXmlFile);
+            AppendLog("删除网关【" + sn + "】");
         }
 
         //另一个实例启动时发来的消息：显示并激活窗口

@@ -83,6 +83,11 @@ namespace gwServer.Tests
             return (T)Form.Invoke(func);
         }
 
+        public void Do(Action action)
+        {
+            Form.Invoke(action);
+        }
+
         public String LogText
         {
             get { return Ui(() => Form.txtLog.Text); }
