@@ -60,6 +60,7 @@ namespace gwServer
             //
             this.tsbUpgrade.Name = "tsbUpgrade";
             this.tsbUpgrade.Text = "升级";
+            this.tsbUpgrade.Click += new System.EventHandler(this.tsbUpgrade_Click);
             //
             // tsbExit
             //

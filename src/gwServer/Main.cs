@@ -684,6 +684,20 @@ namespace gwServer
             return true;
         }
 
+        //升级：下载新的gwServer.exe，关闭程序后用它替换gwServer.exe
+        private void tsbUpgrade_Click(object sender, EventArgs e)
+        {
+            String runDir = Application.StartupPath + Path.DirectorySeparatorChar;
+            if (new Upgrade(runDir).downloadFile(Settings.Default.UpgradeUrl, "gwServer.exe", "gwServer_new.exe"))
+            {
+                AppendLog("升级文件已下载到" + runDir + "gwServer_new.exe，请关闭程序后用它替换gwServer.exe", MsgType.Success);
+            }
+            else
+            {
+                AppendLog("从" + Settings.Default.UpgradeUrl + "下载升级文件失败", MsgType.Error);
+            }
+        }
+
         private void tsbExit_Click(object sender, EventArgs e)
         {
             Close();

@@ -48,10 +48,7 @@ namespace gwServer.Tests
             {
                 File.WriteAllText(ListFile, xml);
             }
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            Port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            Port = FreePort();
             Settings.Default["ServerPort"] = Port;
             ManualResetEvent ready = new ManualResetEvent(false);
             Exception error = null;
@@ -76,6 +73,15 @@ namespace gwServer.Tests
             {
                 throw error;
             }
+        }
+
+        public static Int32 FreePort()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            Int32 port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            return port;
         }
 
         public T Ui<T>(Func<T> func)
