@@ -197,15 +197,12 @@ namespace gwServer
             {
                 AppendLog("没有找到虚拟串口驱动，不创建虚拟串口", MsgType.Error);
             }
-            else
+            foreach (DataRow row in mInterfaceDT.Rows)
             {
-                foreach (DataRow row in mInterfaceDT.Rows)
+                GatewayInfo gw;
+                if (mGatewayList.TryGetValue(row["gwSN"].ToString(), out gw))
                 {
-                    GatewayInfo gw;
-                    if (mGatewayList.TryGetValue(row["gwSN"].ToString(), out gw))
-                    {
-                        CreatePort(gw.ifList[Int32.Parse(row["type"].ToString())], row["com"].ToString());
-                    }
+                    CreatePort(gw.ifList[Int32.Parse(row["type"].ToString())], row["com"].ToString());
                 }
             }
             StartServer();
@@ -213,7 +210,7 @@ namespace gwServer
             AppendLog("网关服务启动，共" + mGatewayList.Count + "个网关");
         }
 
-        //为RS485/RS232接口创建名为com的虚拟串口
+        //有驱动时为RS485/RS232接口创建名为com的虚拟串口
         private void CreatePort(InterfaceInfo info, String com)
         {
             if ((info.vCom != null) && (com != "") && !mVspcCtrl.mNoDriver)
