@@ -220,6 +220,18 @@ namespace gwServer
             }
         }
 
+        //删除网关的所有虚拟串口
+        private void DeletePorts(GatewayInfo gw)
+        {
+            foreach (InterfaceInfo info in gw.ifList)
+            {
+                if (info.vCom != null)
+                {
+                    info.vCom.vspc_delete(mVspcCtrl.mCtrl);
+                }
+            }
+        }
+
         //在日志框和日志文件中记录一条日志，可在任意线程调用
         public void AppendLog(String msg, MsgType type = MsgType.Information)
         {
@@ -647,20 +659,12 @@ namespace gwServer
                     mClients.Remove(sn);
                     client.Close();
                 }
-                if (mGatewayList.TryGetValue(sn, out gw))
-                {
-                    mGatewayList.Remove(sn);
-                }
+                mGatewayList.TryGetValue(sn, out gw);
+                mGatewayList.Remove(sn);
             }
             if (gw != null)
             {
-                foreach (InterfaceInfo info in gw.ifList)
-                {
-                    if (info.vCom != null)
-                    {
-                        info.vCom.vspc_delete(mVspcCtrl.mCtrl);
-                    }
-                }
+                DeletePorts(gw);
             }
             mXml.DeleteGatewayFromDataTable(ref mGatewayDT, sn);
             mXml.DeleteNodeFromDataTable(ref mInterfaceDT, new String[] { "gwSN" }, new String[] { sn });
@@ -720,13 +724,7 @@ namespace gwServer
             }
             foreach (GatewayInfo gw in mGatewayList.Values)
             {
-                foreach (InterfaceInfo info in gw.ifList)
-                {
-                    if (info.vCom != null)
-                    {
-                        info.vCom.vspc_delete(mVspcCtrl.mCtrl);
-                    }
-                }
+                DeletePorts(gw);
             }
             Application.RemoveMessageFilter(this);
             mXml.ConverDataSetToXMLFile(mDataSet, mXmlFile);
