@@ -164,6 +164,11 @@ namespace gwServer
             mXml = new XML();
             mXmlFile = Path.Combine(Application.StartupPath, "gwServer.xml");
             mDataSet = mXml.ConvertXMLFileToDataSet(mXmlFile, "gwServer");
+            //列表文件读取或创建失败时不启动，以免覆盖它
+            if (mDataSet == null)
+            {
+                throw new IOException("网关列表" + mXmlFile + "读取或创建失败");
+            }
             if (!mDataSet.Tables.Contains("gateway"))
             {
                 DataTable gwDT = new DataTable("gateway");

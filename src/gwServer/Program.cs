@@ -51,7 +51,7 @@ namespace gwServer
                 if (process.Id != current.Id)
                 {
                     //根据当前执行程序的路径比较进程是否是启动的进程
-                    if (System.Reflection.Assembly.GetExecutingAssembly().Location.Replace("/", "\\") == current.MainModule.FileName)
+                    if (System.Reflection.Assembly.GetExecutingAssembly().Location.Replace("/", "\\") == process.MainModule.FileName)
                     {
                         //返回启动的进程
                         return process;

@@ -25,15 +25,17 @@ namespace wyUpgrade
             Uri urlAddr = new Uri(url + downloadFileName);
             //更新升级文件的URL
             String updateFile = mRunDir + saveFileName;
+            HttpWebResponse httpResp = null;
+            Stream stream = null;
             try
             {
                 //创建一个HttpWebRequest对象来读取资源
                 HttpWebRequest httpReq = (HttpWebRequest)WebRequest.Create(urlAddr);
                 //获取相应
-                HttpWebResponse httpResp = (HttpWebResponse)httpReq.GetResponse();
+                httpResp = (HttpWebResponse)httpReq.GetResponse();
                 Stream respStream = httpResp.GetResponseStream();
                 //定义一个Stream变量
-                Stream stream = new FileStream(updateFile, FileMode.Create);
+                stream = new FileStream(updateFile, FileMode.Create);
                 //读取相应，保存byteRead读取的字节数
                 byteRead = respStream.Read(data, 0, data.Length);
                 while (byteRead > 0)
@@ -54,6 +56,18 @@ namespace wyUpgrade
             catch
             {
                 return false;
+            }
+            finally
+            {
+                //下载失败时也关闭文件流和远程链接
+                if (stream != null)
+                {
+                    stream.Close();
+                }
+                if (httpResp != null)
+                {
+                    httpResp.Close();
+                }
             }
 
         }

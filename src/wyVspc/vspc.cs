@@ -308,11 +308,15 @@ namespace wyVspc
                 byte[] tmpRecvBuf1234 = new byte[toRecvLen];
                 tmpRecvLen = (Int32)mVspcPort.ReadArray(ref tmpRecvBuf1234, (UInt32)(toRecvLen));
                 //转存数据
-                if ((tmpRecvLen > 0) && (totalRecvLen < 2048))
+                if (tmpRecvLen > 0)
                 {
-                    Int32 copyLen = Math.Min(tmpRecvLen, 2048 - totalRecvLen);
-                    Array.Copy(tmpRecvBuf1234, 0, mRecvBuf, totalRecvLen, copyLen);
-                    totalRecvLen += copyLen;
+                    //缓存区不够时扩大，不丢弃数据
+                    if (totalRecvLen + tmpRecvLen > mRecvBuf.Length)
+                    {
+                        Array.Resize(ref mRecvBuf, totalRecvLen + tmpRecvLen);
+                    }
+                    Array.Copy(tmpRecvBuf1234, 0, mRecvBuf, totalRecvLen, tmpRecvLen);
+                    totalRecvLen += tmpRecvLen;
                 }
             } while (tmpRecvLen > 0);
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
+using System.IO;
 using System.Data;
 
 namespace wyXML
@@ -272,7 +273,11 @@ namespace wyXML
             }
             catch (System.Exception ex)
             {
-
+                //文件存在却读取失败时不覆盖它，返回null
+                if (File.Exists(xmlFile))
+                {
+                    return null;
+                }
             }
             //xml文件读取之后，验证是否存在
             try
@@ -291,7 +296,8 @@ namespace wyXML
             }
             catch (System.Exception ex)
             {
-
+                //创建或重新读取失败时返回null
+                xmlDS = null;
             }
             return xmlDS;
         }

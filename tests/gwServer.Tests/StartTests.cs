@@ -26,6 +26,10 @@ namespace gwServer.Tests
                 Assert.Equal(0, run.Ui(() => run.Form.dgvGateway.Rows.Count));
             }
             Assert.DoesNotContain("SN001", File.ReadAllText(RunningMain.ListFile));
+            //读不了的列表不被覆盖，程序不启动
+            String broken = RunningMain.List("COM5", "").Replace("</gwServer>", "");
+            Assert.Throws<IOException>(() => new RunningMain(broken));
+            Assert.Equal(broken, File.ReadAllText(RunningMain.ListFile));
 
             using (RunningMain run = new RunningMain(RunningMain.List("COM5", "")))
             {
