@@ -159,6 +159,8 @@ namespace gwServer
         public Main(String[] args)
         {
             InitializeComponent();
+            //先在本线程创建窗口句柄，网关线程的日志和表格改动才能转到窗口线程
+            CreateHandle();
             mLog = new Log(Path.Combine(Application.StartupPath, "log"), LogType.Daily);
             //加载网关列表，缺少的表按字段创建
             mXml = new XML();
@@ -293,6 +295,9 @@ namespace gwServer
                 {
                 }
                 catch (ObjectDisposedException)
+                {
+                }
+                catch (InvalidOperationException)
                 {
                 }
             });

@@ -110,7 +110,7 @@ namespace gwServer.Tests
                 run.WaitFor(() => run.Form.mGatewayDT.Rows[0]["state"].Equals("1"));
                 gateway.Close();
                 run.WaitFor(() => run.Form.mGatewayDT.Rows[0]["state"].Equals("0"));
-                Assert.Contains("网关【SN001】离线", run.LogText);
+                run.WaitFor(() => run.Form.txtLog.Text.Contains("网关【SN001】离线"));
             }
         }
 
