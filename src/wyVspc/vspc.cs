@@ -82,7 +82,7 @@ namespace wyVspc
         //需要使用虚拟串口的网关服务类主对象
         public gwServer.Main mMainObj;
 
-        //构造函数,实例化vspcBase对象时，需要给出网关服务类的主对象
+        //构造函数,实例化vspc对象时，需要给出网关服务类的主对象
         public vspc(gwServer.Main obj, VspcRecvCallBack recvCb, String gwSn, Int32 ifType)
         {
             //保存网关服务类的主对象
@@ -305,8 +305,8 @@ namespace wyVspc
                     break;
                 }
                 //分配存储缓冲区
-                byte[] tmpRecvBuf1234 = new byte[toRecvLen];
-                tmpRecvLen = (Int32)mVspcPort.ReadArray(ref tmpRecvBuf1234, (UInt32)(toRecvLen));
+                byte[] tmpRecvBuf = new byte[toRecvLen];
+                tmpRecvLen = (Int32)mVspcPort.ReadArray(ref tmpRecvBuf, (UInt32)(toRecvLen));
                 //转存数据
                 if (tmpRecvLen > 0)
                 {
@@ -315,7 +315,7 @@ namespace wyVspc
                     {
                         Array.Resize(ref mRecvBuf, totalRecvLen + tmpRecvLen);
                     }
-                    Array.Copy(tmpRecvBuf1234, 0, mRecvBuf, totalRecvLen, tmpRecvLen);
+                    Array.Copy(tmpRecvBuf, 0, mRecvBuf, totalRecvLen, tmpRecvLen);
                     totalRecvLen += tmpRecvLen;
                 }
             } while (tmpRecvLen > 0);
