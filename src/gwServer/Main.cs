@@ -113,7 +113,7 @@ namespace gwServer
         [MarshalAs(UnmanagedType.U1)]   //单字节
         public byte errorCode;
     }
-    //定义与客室端通讯的数据格式
+    //定义与客户端通讯的数据格式
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct MSG_DATA_ST
     {
